@@ -1,0 +1,67 @@
+using Data_Access.DB_Context;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+using Data_Access.Helper;
+using Data_Access.Admin;
+using System.Net.Http;
+
+namespace Admin.Controllers
+{
+    public class ResetPasswordController : Controller
+    {
+        AppDbContext _dbContext;
+        IConfiguration _configuration;
+        public ResetPasswordController(AppDbContext dbContext, IConfiguration configuration)
+        {
+            _dbContext = dbContext;
+            _configuration = configuration;
+        }
+        public async Task<IActionResult> Index(string key)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(key))
+                {
+                    return RedirectToAction("Index", "BadRequest");
+                }
+                string id = Encryption.DecryptQueryString(key);
+                AdminUserDAL dal = new AdminUserDAL(_dbContext);
+                var user = await dal.GetById(Convert.ToInt32(id));
+                if (user == null)
+                {
+                    return RedirectToAction("Index", "BadRequest");
+                }
+                if (user.IsDeleted)
+                {
+                    return RedirectToAction("Index", "BadRequest");
+                }
+                if (!user.IsActive)
+                {
+                    return RedirectToAction("Index", "BadRequest");
+                }
+                return View();
+            }
+            catch (Exception ex)
+            {
+                return RedirectToAction("Index", "BadRequest");
+            }
+
+        }
+
+        public async Task<string> UpdateNewPassword(string NewPassword, string key)
+        {
+            try
+            {
+                string id = Encryption.DecryptQueryString(key + "==");
+                AdminUserDAL dal = new AdminUserDAL(_dbContext);
+                await dal.ResetPassword(Convert.ToInt32(id), NewPassword);
+                return "OK";
+            }
+            catch (Exception e)
+            {
+                return "Invalid";
+            }
+        }
+    }
+}
