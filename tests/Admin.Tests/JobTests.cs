@@ -1,5 +1,6 @@
 using System.Net;
 using Data_Access.DB_Context;
+using Data_Access.Helper;
 using Data_Access.Models.Admin;
 using Microsoft.Extensions.DependencyInjection;
 using static Admin.Tests.AdminApp;
@@ -232,6 +233,21 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
         Assert.Equal("Eve", logs[0].GetProperty("customerName").GetString());
         Assert.Equal(OK, await Post(client, "/ClientLogs/Delete"));
         Assert.Equal("[]", await Post(client, "/ClientLogs/GetList"));
+    }
+
+    [Fact]
+    public async Task Every_page_opens()
+    {
+        var visitor = app.Browser();
+        var resetLink = "/ResetPassword?key=" + Uri.EscapeDataString(Encryption.EncryptQueryString("1"));
+        foreach (var (url, content) in new[] { ("/", "AdminUserPassword"), ("/ForgotPassword", "SendForgotPasswordLink"), (resetLink, "NewPassword"), ("/BadRequest", "not valid") })
+        {
+            Assert.Contains(content, await visitor.GetStringAsync(url));
+        }
+        Assert.StartsWith("http://localhost/Home/Index", (await visitor.GetAsync("/Welcome")).Headers.Location?.ToString());
+
+        var admin = await app.SignIn();
+        Assert.Contains("GetStats", await admin.GetStringAsync("/Welcome"));
     }
 
     [Fact]
