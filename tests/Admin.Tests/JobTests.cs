@@ -244,10 +244,13 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
         {
             Assert.Contains(content, await visitor.GetStringAsync(url));
         }
-        Assert.StartsWith("http://localhost/Home/Index", (await visitor.GetAsync("/Welcome")).Headers.Location?.ToString());
-
         var admin = await app.SignIn();
-        Assert.Contains("GetStats", await admin.GetStringAsync("/Welcome"));
+        foreach (var (page, content) in new[] { ("Welcome", "GetStats"), ("AdminManager", "AdminUserName"), ("ClientManager", "CustomerName"),
+            ("CategoryManager", "CategoryName"), ("MembershipManager", "MembershipName"), ("MediaManager", "MediaFileThumbnail"), ("ClientLogs", "Delete all") })
+        {
+            Assert.Contains(content, await admin.GetStringAsync("/" + page));
+            Assert.StartsWith("http://localhost/Home/Index", (await visitor.GetAsync("/" + page)).Headers.Location?.ToString());
+        }
     }
 
     [Fact]
