@@ -84,7 +84,7 @@ namespace Admin.Controllers
             return RedirectToAction("Index", "Home");
         }
 
-        private async Task CreateAuthenticationTicket(AdminUser verifyAdminUser)
+        internal async Task CreateAuthenticationTicket(AdminUser verifyAdminUser)
         {
             try
             {

@@ -23,6 +23,12 @@ public class AdminApp : WebApplicationFactory<Program>
         builder.UseSetting("MailSettings:PickupFolder", "mail");
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Directory.Delete(Root, true);
+    }
+
     public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
     public async Task<HttpClient> SignIn(string email = "admin@example.com", string password = "admin")
