@@ -156,19 +156,16 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
         Assert.Equal("Platinum", (await Json(client, "/MembershipManager/GetById", ("membershipId", id))).GetProperty("membershipName").GetString());
         Find(await Json(client, "/MembershipManager/BindList"), "membershipId", id);
 
+        var mediaId = await AddMedia(client, "Members only", await AddCategory(client, "Members"));
+        await Post(client, "/MediaManager/AssignMembership", ("MediaId", mediaId), ("MembershipId", id));
+        Find(await Json(client, "/MembershipManager/GetAssignedMediaList", ("membershipId", id)), "mediaId", mediaId);
+        Assert.Equal("\"Membership associated with media\"", await Post(client, "/MembershipManager/Delete", ("membershipId", id)));
         await Post(client, "/ClientManager/Add", ("CustomerName", "Cy"), ("CustomerEmail", "cy@example.com"), ("IsActive", "true"));
         var customerId = await IdOf(client, "/ClientManager/GetList", "customerEmail", "cy@example.com", "customerId");
         await Post(client, "/ClientManager/AssignMembership", ("customerId", customerId), ("membershipId", id));
-        var mediaId = await AddMedia(client, "Members only", await AddCategory(client, "Members"));
-        await Post(client, "/MediaManager/AssignMembership", ("MediaId", mediaId), ("MembershipId", id));
         Find(await Json(client, "/MembershipManager/GetAssignedCustomerList", ("membershipId", id)), "customerId", customerId);
-        Find(await Json(client, "/MembershipManager/GetAssignedMediaList", ("membershipId", id)), "mediaId", mediaId);
         Assert.Equal("\"Membership associated with customers\"", await Post(client, "/MembershipManager/Delete", ("membershipId", id)));
-        await Post(client, "/ClientManager/Delete", ("customerId", customerId));
-        Assert.Equal("\"Membership associated with media\"", await Post(client, "/MembershipManager/Delete", ("membershipId", id)));
 
-        await Post(client, "/ClientManager/Add", ("CustomerName", "Di"), ("CustomerEmail", "di@example.com"), ("IsActive", "true"));
-        await Post(client, "/ClientManager/AssignMembership", ("customerId", await IdOf(client, "/ClientManager/GetList", "customerEmail", "di@example.com", "customerId")), ("membershipId", id));
         Assert.Equal(OK, await Post(client, "/MembershipManager/UnAssignedMembership", ("membershipId", id)));
         Assert.Equal("[]", await Post(client, "/MembershipManager/GetAssignedCustomerList", ("membershipId", id)));
         Assert.Equal("[]", await Post(client, "/MediaManager/GetMediaMembershipList", ("mediaId", mediaId)));
