@@ -26,7 +26,7 @@ public class AdminApp : WebApplicationFactory<Program>
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
-        Directory.Delete(Root, true);
+        if (Directory.Exists(Root)) Directory.Delete(Root, true); // called by both Dispose and DisposeAsync
     }
 
     public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
