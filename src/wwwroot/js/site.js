@@ -56,3 +56,9 @@ async function act(url, data, reload, question) {
   show(await post(url, data));
   reload();
 }
+
+// Asks for a new password and posts it with the row's id.
+function askPassword(url, data, reload) {
+  const password = prompt('New password');
+  if (password) act(url, { ...data, password }, reload);
+}
