@@ -21,6 +21,8 @@ namespace Admin.Controllers
     {
         private AppDbContext _dbContext;
         private readonly IWebHostEnvironment _webHostEnvironment;
+        // Pictures are served from the web root under their extension, so only picture types are taken.
+        internal static readonly string[] PictureExtensions = { "jpg", "jpeg", "png", "gif", "bmp", "webp" };
         public AdminManagerController(AppDbContext dbContext, IWebHostEnvironment webHostEnvironment)
         {
             _dbContext = dbContext;
@@ -66,6 +68,9 @@ namespace Admin.Controllers
                 if (Request.Form.Files.Count > 0) {
                     var file = Request.Form.Files[0];
                     var realFileName = file.FileName.Split('.');
+                    if (!PictureExtensions.Contains(realFileName.Last().ToLowerInvariant())) {
+                        return new JsonResult("Not a picture");
+                    }
                     Guid fileName = Guid.NewGuid();
                     FileStream fileStream;
                     // Get File Path with Folder
@@ -122,6 +127,10 @@ namespace Admin.Controllers
                     {
                         var file = Request.Form.Files[0];
                         var realFileName = file.FileName.Split('.');
+                        if (!PictureExtensions.Contains(realFileName.Last().ToLowerInvariant()))
+                        {
+                            return new JsonResult("Not a picture");
+                        }
                         Guid fileName = Guid.NewGuid();
                         FileStream fileStream;
                         // Get File Path with Folder

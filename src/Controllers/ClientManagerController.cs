@@ -72,6 +72,10 @@ namespace Admin.Controllers
             {
                 var file = Request.Form.Files[0];
                 var realFileName = file.FileName.Split('.');
+                if (!AdminManagerController.PictureExtensions.Contains(realFileName.Last().ToLowerInvariant()))
+                {
+                    return new JsonResult("Not a picture");
+                }
                 Guid fileName = Guid.NewGuid();
                 FileStream fileStream;
                 // Get File Path with Folder
@@ -118,6 +122,10 @@ namespace Admin.Controllers
             {
                 var file = Request.Form.Files[0];
                 var realFileName = file.FileName.Split('.');
+                if (!AdminManagerController.PictureExtensions.Contains(realFileName.Last().ToLowerInvariant()))
+                {
+                    return new JsonResult("Not a picture");
+                }
                 Guid fileName = Guid.NewGuid();
                 FileStream fileStream;
                 // Get File Path with Folder

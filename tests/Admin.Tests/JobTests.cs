@@ -9,7 +9,7 @@ namespace Admin.Tests;
 
 public class JobTests(AdminApp app) : IClassFixture<AdminApp>
 {
-    const string OK = "\"OK\"", Exists = "\"Already Exists!\"";
+    const string OK = "\"OK\"", Exists = "\"Already Exists!\"", NotAPicture = "\"Not a picture\"";
 
     static async Task<string> IdOf(HttpClient client, string list, string property, string value, string id) =>
         Find(await Json(client, list), property, value).GetProperty(id).ToString();
@@ -80,11 +80,13 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
         var client = await app.SignIn();
         Assert.Equal(OK, await PostFile(client, "/AdminManager/Add", "ann.png", "image/png", ("AdminUserName", "ann"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
         Assert.Equal(Exists, await Post(client, "/AdminManager/Add", ("AdminUserName", "ann"), ("AdminUserEmail", "other@example.com"), ("IsActive", "true")));
+        Assert.Equal(NotAPicture, await PostFile(client, "/AdminManager/Add", "hal.html", "text/html", ("AdminUserName", "hal"), ("AdminUserEmail", "hal@example.com"), ("IsActive", "true")));
         var id = await IdOf(client, "/AdminManager/GetList", "adminUserEmail", "ann@example.com", "adminUserId");
         var picture = (await Json(client, "/AdminManager/GetById", ("adminUserId", id))).GetProperty("adminProfileImage").GetString()!;
         Assert.True(File.Exists(Path.Combine(app.Root, "wwwroot", "uploads", "profile", picture)));
 
         Assert.Equal(Exists, await Post(client, "/AdminManager/Edit", ("AdminUserId", id), ("AdminUserName", "admin"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
+        Assert.Equal(NotAPicture, await PostFile(client, "/AdminManager/Edit", "anna.html", "text/html", ("AdminUserId", id), ("AdminUserName", "anna"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
         Assert.Equal(OK, await Post(client, "/AdminManager/Edit", ("AdminUserId", id), ("AdminUserName", "anna"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
         var stored = await Json(client, "/AdminManager/GetById", ("adminUserId", id));
         Assert.Equal("anna", stored.GetProperty("adminUserName").GetString());
@@ -125,9 +127,11 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
         Assert.Equal(OK, await PostFile(client, "/ClientManager/Add", "bob.jpg", "image/jpeg", ("CustomerName", "Bob"), ("CustomerEmail", "bob@example.com"),
             ("CustomerPhoneNumber", "555"), ("CustomerAddress", "Here"), ("IsActive", "true")));
         Assert.Equal(Exists, await Post(client, "/ClientManager/Add", ("CustomerName", "Rob"), ("CustomerEmail", "bob@example.com"), ("IsActive", "true")));
+        Assert.Equal(NotAPicture, await PostFile(client, "/ClientManager/Add", "rob.html", "text/html", ("CustomerName", "Rob"), ("CustomerEmail", "rob@example.com"), ("IsActive", "true")));
         var id = await IdOf(client, "/ClientManager/GetList", "customerEmail", "bob@example.com", "customerId");
         var picture = (await Json(client, "/ClientManager/GetById", ("customerId", id))).GetProperty("customerProfileImage").GetString();
 
+        Assert.Equal(NotAPicture, await PostFile(client, "/ClientManager/Edit", "robert.html", "text/html", ("CustomerId", id), ("CustomerName", "Robert"), ("CustomerEmail", "bob@example.com"), ("IsActive", "true")));
         Assert.Equal(OK, await Post(client, "/ClientManager/Edit", ("CustomerId", id), ("CustomerName", "Robert"), ("CustomerEmail", "bob@example.com"),
             ("CustomerPhoneNumber", "556"), ("CustomerAddress", "There"), ("IsActive", "true")));
         Assert.Equal(OK, await Post(client, "/ClientManager/Reset2fa", ("customerId", id)));
