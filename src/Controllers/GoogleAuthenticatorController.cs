@@ -64,7 +64,7 @@ namespace Admin.Controllers
                 await new HomeController(_dbContext, _configuration) { ControllerContext = ControllerContext }.CreateAuthenticationTicket(admin);
                 return "OK";
             }
-            var link = $"{Request.Scheme}://{Request.Host}/ResetPassword?key={Uri.EscapeDataString(Encryption.EncryptQueryString(admin.AdminUserId.ToString()))}";
+            var link = $"{Request.Scheme}://{Request.Host}/ResetPassword?key={Uri.EscapeDataString(Encryption.EncryptQueryString(admin.AdminUserId + ";" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60))}";
             await SendMail(admin.AdminUserEmail!, "Reset your password", "Open this link to set a new password:\r\n" + link);
             return "Mail Sent";
         }

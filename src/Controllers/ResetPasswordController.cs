@@ -5,11 +5,14 @@ using Microsoft.Extensions.Configuration;
 using Data_Access.Helper;
 using Data_Access.Admin;
 using System.Net.Http;
+using System.Collections.Concurrent;
 
 namespace Admin.Controllers
 {
     public class ResetPasswordController : Controller
     {
+        // A reset key encrypts "id;issued" (issued in Unix minutes): it holds for an hour, and once.
+        static readonly ConcurrentDictionary<string, bool> UsedKeys = new ConcurrentDictionary<string, bool>();
         AppDbContext _dbContext;
         IConfiguration _configuration;
         public ResetPasswordController(AppDbContext dbContext, IConfiguration configuration)
@@ -25,7 +28,7 @@ namespace Admin.Controllers
                 {
                     return RedirectToAction("Index", "BadRequest");
                 }
-                string id = Encryption.DecryptQueryString(key);
+                string id = IdOf(Encryption.DecryptQueryString(key));
                 AdminUserDAL dal = new AdminUserDAL(_dbContext);
                 var user = await dal.GetById(Convert.ToInt32(id));
                 if (user == null)
@@ -53,7 +56,12 @@ namespace Admin.Controllers
         {
             try
             {
-                string id = Encryption.DecryptQueryString(key + "==");
+                string issued = Encryption.DecryptQueryString(key + "==");
+                string id = IdOf(issued);
+                if (!UsedKeys.TryAdd(issued, true))
+                {
+                    return "Invalid";
+                }
                 AdminUserDAL dal = new AdminUserDAL(_dbContext);
                 await dal.ResetPassword(Convert.ToInt32(id), NewPassword);
                 return "OK";
@@ -62,6 +70,16 @@ namespace Admin.Controllers
             {
                 return "Invalid";
             }
+        }
+
+        static string IdOf(string issued)
+        {
+            string[] parts = issued.Split(';');
+            if (UsedKeys.ContainsKey(issued) || DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60 - Convert.ToInt64(parts[1]) > 60)
+            {
+                throw new InvalidOperationException("Used or expired key");
+            }
+            return parts[0];
         }
     }
 }

@@ -240,7 +240,7 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
     public async Task Every_page_opens()
     {
         var visitor = app.Browser();
-        var resetLink = "/ResetPassword?key=" + Uri.EscapeDataString(Encryption.EncryptQueryString("1"));
+        var resetLink = "/ResetPassword?key=" + Uri.EscapeDataString(Encryption.EncryptQueryString("1;" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60));
         foreach (var (url, content) in new[] { ("/", "AdminUserPassword"), ("/ForgotPassword", "SendForgotPasswordLink"), (resetLink, "NewPassword"), ("/BadRequest", "not valid") })
         {
             Assert.Contains(content, await visitor.GetStringAsync(url));

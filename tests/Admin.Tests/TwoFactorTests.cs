@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using Data_Access.DB_Context;
+using Data_Access.Helper;
 using Data_Access.Models.Admin;
 using Microsoft.Extensions.DependencyInjection;
 using OtpNet;
@@ -63,6 +64,12 @@ public class TwoFactorTests(TwoFactorApp app) : IClassFixture<TwoFactorApp>
         Assert.Equal("OK", await Post(client, "/ResetPassword/UpdateNewPassword", ("NewPassword", "new"), ("key", key[..^2])));
         Assert.Equal("3", await Post(client, "/Home/VerifyAdminUserLogin", ("AdminUserEmail", "rita@example.com"), ("AdminUserPassword", "old")));
         Assert.Equal("6", await Post(client, "/Home/VerifyAdminUserLogin", ("AdminUserEmail", "rita@example.com"), ("AdminUserPassword", "new")));
+        // The link holds once, and for an hour.
+        Assert.EndsWith("/BadRequest", (await client.GetAsync(link)).Headers.Location?.ToString());
+        Assert.Equal("Invalid", await Post(client, "/ResetPassword/UpdateNewPassword", ("NewPassword", "again"), ("key", key[..^2])));
+        var old = Encryption.EncryptQueryString(admin.AdminUserId + ";" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60 - 61));
+        Assert.EndsWith("/BadRequest", (await client.GetAsync("/ResetPassword?key=" + Uri.EscapeDataString(old))).Headers.Location?.ToString());
+        Assert.Equal("Invalid", await Post(client, "/ResetPassword/UpdateNewPassword", ("NewPassword", "again"), ("key", old[..^2])));
 
         Assert.EndsWith("/BadRequest", (await client.GetAsync("/ResetPassword?key=bad")).Headers.Location?.ToString());
         Assert.Equal("Invalid", await Post(client, "/ResetPassword/UpdateNewPassword", ("NewPassword", "x"), ("key", "bad")));
