@@ -22,7 +22,7 @@ namespace Admin.Controllers
         private AppDbContext _dbContext;
         private readonly IWebHostEnvironment _webHostEnvironment;
         // Pictures are served from the web root under their extension, so only picture types are taken.
-        internal static readonly string[] PictureExtensions = { "jpg", "jpeg", "png", "gif", "bmp", "webp" };
+        internal static readonly string[] PictureExtensions = { "jpg", "jpeg", "png", "gif", "bmp", "webp", "avif" };
         public AdminManagerController(AppDbContext dbContext, IWebHostEnvironment webHostEnvironment)
         {
             _dbContext = dbContext;
