@@ -90,7 +90,7 @@ namespace Admin.Controllers
             {
                 var claims = new[] {
                             new Claim("UserId", verifyAdminUser.AdminUserId.ToString()),
-                            new Claim(ClaimTypes.Name, string.Format(verifyAdminUser.AdminUserName ?? "")),
+                            new Claim(ClaimTypes.Name, verifyAdminUser.AdminUserName ?? ""),
                             new Claim("UserProfilePicture", verifyAdminUser.AdminProfileImage==null?"":verifyAdminUser.AdminProfileImage)
                     };
 

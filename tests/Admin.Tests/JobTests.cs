@@ -87,14 +87,14 @@ public class JobTests(AdminApp app) : IClassFixture<AdminApp>
 
         Assert.Equal(Exists, await Post(client, "/AdminManager/Edit", ("AdminUserId", id), ("AdminUserName", "admin"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
         Assert.Equal(NotAPicture, await PostFile(client, "/AdminManager/Edit", "anna.html", "text/html", ("AdminUserId", id), ("AdminUserName", "anna"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
-        Assert.Equal(OK, await Post(client, "/AdminManager/Edit", ("AdminUserId", id), ("AdminUserName", "anna"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
+        Assert.Equal(OK, await Post(client, "/AdminManager/Edit", ("AdminUserId", id), ("AdminUserName", "{anna}"), ("AdminUserEmail", "ann@example.com"), ("IsActive", "true")));
         var stored = await Json(client, "/AdminManager/GetById", ("adminUserId", id));
-        Assert.Equal("anna", stored.GetProperty("adminUserName").GetString());
+        Assert.Equal("{anna}", stored.GetProperty("adminUserName").GetString());
         Assert.Equal(picture, stored.GetProperty("adminProfileImage").GetString());
 
         Assert.Equal(OK, await Post(client, "/AdminManager/Reset2fa", ("adminUserId", id)));
         Assert.Equal(OK, await Post(client, "/AdminManager/ResetPassword", ("adminUserId", id), ("password", "secret")));
-        await app.SignIn("ann@example.com", "secret");
+        Assert.Contains("{anna}", await (await app.SignIn("ann@example.com", "secret")).GetStringAsync("/Welcome")); // a name with braces signs in too
 
         Assert.Equal(OK, await Post(client, "/AdminManager/Delete", ("adminUserId", id)));
         Assert.DoesNotContain("ann@example.com", await Post(client, "/AdminManager/GetList"));
