@@ -1,7 +1,6 @@
 using System.Net.Mail;
 using Data_Access.Admin;
 using Data_Access.DB_Context;
-using Data_Access.Helper;
 using Data_Access.Models.Admin;
 using Microsoft.AspNetCore.Mvc;
 using OtpNet;
@@ -64,7 +63,7 @@ namespace Admin.Controllers
                 await new HomeController(_dbContext, _configuration) { ControllerContext = ControllerContext }.CreateAuthenticationTicket(admin);
                 return "OK";
             }
-            var link = $"{Request.Scheme}://{Request.Host}/ResetPassword?key={Uri.EscapeDataString(Encryption.EncryptQueryString(admin.AdminUserId + ";" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60))}";
+            var link = $"{Request.Scheme}://{Request.Host}/ResetPassword?key={Uri.EscapeDataString(ResetPasswordController.KeyFor(admin.AdminUserId))}";
             await SendMail(admin.AdminUserEmail!, "Reset your password", "Open this link to set a new password:\r\n" + link);
             return "Mail Sent";
         }

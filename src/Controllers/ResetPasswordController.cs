@@ -72,6 +72,9 @@ namespace Admin.Controllers
             }
         }
 
+        internal static string KeyFor(int adminUserId) =>
+            Encryption.EncryptQueryString(adminUserId + ";" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60);
+
         static string IdOf(string issued)
         {
             string[] parts = issued.Split(';');
