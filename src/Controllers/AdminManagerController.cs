@@ -37,8 +37,8 @@ namespace Admin.Controllers
         [HttpPost]
         public async Task<JsonResult> GetList()
         {
-            AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-            var result = await _BLL.GetAdminList();
+            AdminUserDAL dal = new AdminUserDAL(_dbContext);
+            var result = await dal.GetAdminList();
             return new JsonResult(result);
         }
 
@@ -58,8 +58,8 @@ namespace Admin.Controllers
                 adminUser.CreatedTime = DateTime.Now.TimeOfDay;
                 adminUser.CreatedBy = Convert.ToInt32(User.FindFirst("UserId").Value);
                 adminUser.AdminUserPassword = Guid.NewGuid().ToString();
-                AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-                var existing = await _BLL.ExistingCheckForAdd(adminUser.AdminUserName, adminUser.AdminUserEmail);
+                AdminUserDAL dal = new AdminUserDAL(_dbContext);
+                var existing = await dal.ExistingCheckForAdd(adminUser.AdminUserName, adminUser.AdminUserEmail);
                 if (existing != null) {
                     return new JsonResult("Already Exists!");
                 }
@@ -81,7 +81,7 @@ namespace Admin.Controllers
                     }
                     adminUser.AdminProfileImage = fileName+"."+ realFileName.Last();
                 }
-                await _BLL.Add(adminUser);
+                await dal.Add(adminUser);
                 return new JsonResult("OK");
             }
             catch (Exception ex)
@@ -93,8 +93,8 @@ namespace Admin.Controllers
         [HttpPost]
         public async Task<JsonResult> GetById(int adminUserId)
         {
-            AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-            var result = await _BLL.GetById(adminUserId);
+            AdminUserDAL dal = new AdminUserDAL(_dbContext);
+            var result = await dal.GetById(adminUserId);
             return new JsonResult(result);
         }
 
@@ -115,8 +115,8 @@ namespace Admin.Controllers
                         AdminUserEmail = Request.Form["AdminUserEmail"].ToString(),
                         IsActive = Convert.ToBoolean(Request.Form["IsActive"])
                     };
-                    AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-                    var existing = await _BLL.ExistingCheckForEdit(adminUser.AdminUserName, adminUser.AdminUserId, adminUser.AdminUserEmail);
+                    AdminUserDAL dal = new AdminUserDAL(_dbContext);
+                    var existing = await dal.ExistingCheckForEdit(adminUser.AdminUserName, adminUser.AdminUserId, adminUser.AdminUserEmail);
                     if (existing != null)
                     {
                         return new JsonResult("Already Exists!");
@@ -144,7 +144,7 @@ namespace Admin.Controllers
                     else {
                         adminUser.AdminProfileImage = "";
                     }
-                    await _BLL.Edit(adminUser);
+                    await dal.Edit(adminUser);
                     return new JsonResult("OK");
                 }
                 return new JsonResult("Form count not found");
@@ -158,24 +158,24 @@ namespace Admin.Controllers
         [HttpPost]
         public async Task<JsonResult> Delete(int adminUserId)
         {
-            AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-            await _BLL.Delete(adminUserId);
+            AdminUserDAL dal = new AdminUserDAL(_dbContext);
+            await dal.Delete(adminUserId);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> Reset2fa(int adminUserId)
         {
-            AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-            await _BLL.Reset2fa(adminUserId);
+            AdminUserDAL dal = new AdminUserDAL(_dbContext);
+            await dal.Reset2fa(adminUserId);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> ResetPassword(int adminUserId, string password)
         {
-            AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
-            await _BLL.ResetPassword(adminUserId, password);
+            AdminUserDAL dal = new AdminUserDAL(_dbContext);
+            await dal.ResetPassword(adminUserId, password);
             return new JsonResult("OK");
         }
     }

@@ -33,71 +33,71 @@ namespace Admin.Controllers
             category.CreatedDate = DateTime.Now;
             category.CreatedTime = DateTime.Now.TimeOfDay;
             category.CreatedBy = Convert.ToInt32(User.FindFirst("UserId").Value);
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
-            var existing = await _BLL.ExistingCheckForAdd(category.CategoryName);
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
+            var existing = await dal.ExistingCheckForAdd(category.CategoryName);
             if (existing != null) {
                 return new JsonResult("Already Exists!");
             }
-            await _BLL.Add(category);
+            await dal.Add(category);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> GetById(int categoryId)
         {
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
-            var result = await _BLL.GetById(categoryId);
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
+            var result = await dal.GetById(categoryId);
             return new JsonResult(result);
         }
 
         [HttpPost]
         public async Task<JsonResult> BindList()
         {
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
-            var result = await _BLL.BindList();
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
+            var result = await dal.BindList();
             return new JsonResult(result);
         }
 
         [HttpPost]
         public async Task<JsonResult> Edit(Category category)
         {
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
             category.IsActive = true;
-            var existing = await _BLL.ExistingCheckForEdit(category.CategoryName, category.CategoryId);
+            var existing = await dal.ExistingCheckForEdit(category.CategoryName, category.CategoryId);
             if (existing != null)
             {
                 return new JsonResult("Already Exists!");
             }
-            await _BLL.Edit(category);
+            await dal.Edit(category);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> GetList()
         {
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
-            var result = await _BLL.GetList();
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
+            var result = await dal.GetList();
             return new JsonResult(result);
         }
 
         [HttpPost]
         public async Task<JsonResult> Delete(int categoryId)
         {
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
-            var existing = await _BLL.GetAssignedMediaList(categoryId);
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
+            var existing = await dal.GetAssignedMediaList(categoryId);
             if (existing.Any())
             {
                 return new JsonResult("Category associated with media");
             }
-            await _BLL.Delete(categoryId);
+            await dal.Delete(categoryId);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> GetAssignedMediaList(int categoryId)
         {
-            CategoryManagerDAL _BLL = new CategoryManagerDAL(_dbContext);
-            var result = await _BLL.GetAssignedMediaList(categoryId);
+            CategoryManagerDAL dal = new CategoryManagerDAL(_dbContext);
+            var result = await dal.GetAssignedMediaList(categoryId);
             return new JsonResult(result);
         }
 

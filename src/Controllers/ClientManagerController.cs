@@ -38,8 +38,8 @@ namespace Admin.Controllers
         [HttpPost]
         public async Task<JsonResult> GetList()
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            var result = await _BLL.GetCustomerList();
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            var result = await dal.GetCustomerList();
             return new JsonResult(result);
         }
 
@@ -60,8 +60,8 @@ namespace Admin.Controllers
             customer.CreatedTime = DateTime.Now.TimeOfDay;
             customer.CreatedBy = Convert.ToInt32(User.FindFirst("UserId").Value);
             customer.CustomerPassword = Guid.NewGuid().ToString();
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            var existing = await _BLL.ExistingCheckForAdd(customer.CustomerEmail);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            var existing = await dal.ExistingCheckForAdd(customer.CustomerEmail);
             if (existing != null)
             {
                 return new JsonResult("Already Exists!");
@@ -86,15 +86,15 @@ namespace Admin.Controllers
                 }
                 customer.CustomerProfileImage = fileName + "." + realFileName.Last();
             }
-            await _BLL.Add(customer);
+            await dal.Add(customer);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> GetById(int customerId)
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            var result = await _BLL.GetById(customerId);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            var result = await dal.GetById(customerId);
             return new JsonResult(result);
         }
 
@@ -110,8 +110,8 @@ namespace Admin.Controllers
                 CustomerAddress = Request.Form["CustomerAddress"].ToString(),
                 IsActive = Convert.ToBoolean(Request.Form["IsActive"])
             };
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            var existing = await _BLL.ExistingCheckForEdit(customer.CustomerEmail, customer.CustomerId);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            var existing = await dal.ExistingCheckForEdit(customer.CustomerEmail, customer.CustomerId);
             if (existing != null)
             {
                 return new JsonResult("Already Exists!");
@@ -140,47 +140,47 @@ namespace Admin.Controllers
             {
                 customer.CustomerProfileImage = "";
             }
-            await _BLL.Edit(customer);
+            await dal.Edit(customer);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> Delete(int customerId)
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            await _BLL.Delete(customerId);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            await dal.Delete(customerId);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> Reset2fa(int customerId)
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            await _BLL.Reset2fa(customerId);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            await dal.Reset2fa(customerId);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> EnableDisable2fa(int customerId)
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            await _BLL.EnableDisable2fa(customerId );
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            await dal.EnableDisable2fa(customerId );
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> ResetPassword(int customerId, string password)
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            await _BLL.ResetPassword(customerId, password);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            await dal.ResetPassword(customerId, password);
             return new JsonResult("OK");
         }
 
         [HttpPost]
         public async Task<JsonResult> AssignMembership(int customerId, int membershipId)
         {
-            CustomerManagerDAL _BLL = new CustomerManagerDAL(_dbContext);
-            await _BLL.AssignMembership(customerId, membershipId);
+            CustomerManagerDAL dal = new CustomerManagerDAL(_dbContext);
+            await dal.AssignMembership(customerId, membershipId);
             return new JsonResult("OK");
         }
     }

@@ -26,12 +26,12 @@ namespace Admin.Controllers
 
         public async Task<string> SendForgotPasswordLink(string email)
         {
-            AdminUserDAL _BLL = new AdminUserDAL(_dbContext);
+            AdminUserDAL dal = new AdminUserDAL(_dbContext);
             AdminUser adminUser = new AdminUser()
             {
                 AdminUserEmail = email
             };
-            var result = await _BLL.VerifyAdminUserLogin(adminUser);
+            var result = await dal.VerifyAdminUserLogin(adminUser);
             if (result == null)
             {
                 return "Invalid Email Address";
