@@ -186,20 +186,20 @@ namespace Admin.Controllers
         }
 
         [HttpPost]
-        public async Task<JsonResult> AssignMembership(MediaManager mediamembrship)
+        public async Task<JsonResult> AssignMembership(MediaManager mediaMembership)
         {
-            mediamembrship.CreatedDate = DateTime.Now;
-            mediamembrship.CreatedTime = DateTime.Now.TimeOfDay;
-            mediamembrship.CreatedBy = Convert.ToInt32(User.FindFirst("UserId").Value);
-            mediamembrship.AllowMediaView = true;
+            mediaMembership.CreatedDate = DateTime.Now;
+            mediaMembership.CreatedTime = DateTime.Now.TimeOfDay;
+            mediaMembership.CreatedBy = Convert.ToInt32(User.FindFirst("UserId").Value);
+            mediaMembership.AllowMediaView = true;
             MediaManagerDAL dal = new MediaManagerDAL(_dbContext);
 
-            var existing = await dal.CheckExistingAddMediaMembershipById(mediamembrship.MembershipId, mediamembrship.MediaId);
+            var existing = await dal.CheckExistingAddMediaMembershipById(mediaMembership.MembershipId, mediaMembership.MediaId);
             if (existing != null)
             {
                 return new JsonResult("Already Exists!");
             }
-            await dal.AssignMembership(mediamembrship);
+            await dal.AssignMembership(mediaMembership);
             return new JsonResult("OK");
         }
 
