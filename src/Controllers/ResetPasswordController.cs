@@ -56,9 +56,9 @@ namespace Admin.Controllers
         {
             try
             {
-                string issued = Encryption.DecryptQueryString(key + "==");
-                string id = IdOf(issued);
-                if (!UsedKeys.TryAdd(issued, true))
+                string decrypted = Encryption.DecryptQueryString(key + "==");
+                string id = IdOf(decrypted);
+                if (!UsedKeys.TryAdd(decrypted, true))
                 {
                     return "Invalid";
                 }
@@ -75,10 +75,10 @@ namespace Admin.Controllers
         internal static string KeyFor(int adminUserId) =>
             Encryption.EncryptQueryString(adminUserId + ";" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60);
 
-        static string IdOf(string issued)
+        static string IdOf(string decrypted)
         {
-            string[] parts = issued.Split(';');
-            if (UsedKeys.ContainsKey(issued) || DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60 - Convert.ToInt64(parts[1]) > 60)
+            string[] parts = decrypted.Split(';');
+            if (UsedKeys.ContainsKey(decrypted) || DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60 - Convert.ToInt64(parts[1]) > 60)
             {
                 throw new InvalidOperationException("Used or expired key");
             }
