@@ -156,8 +156,7 @@ namespace Admin.Controllers
                 {
                     try
                     {
-                        DirectoryInfo directory = new DirectoryInfo(path);
-                        System.IO.File.Delete(directory.FullName);
+                        System.IO.File.Delete(path);
                     }
                     catch (Exception e)
                     {
@@ -172,8 +171,7 @@ namespace Admin.Controllers
                 {
                     try
                     {
-                        DirectoryInfo directory = new DirectoryInfo(path);
-                        System.IO.File.Delete(directory.FullName);
+                        System.IO.File.Delete(path);
                     }
                     catch (Exception e)
                     {
